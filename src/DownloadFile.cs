@@ -1,0 +1,9 @@
+namespace SPGameLauncher
+{
+    public class DownloadFile
+    {
+        public string Url;
+        public string Path;
+        public string Hash;
+    }
+}
