@@ -469,7 +469,7 @@ namespace SPGameLauncher
         {
             Func<string, string> UrlConvertor = strUrl =>
             {
-                return strUrl.Replace(Application.StartupPath, "").TrimStart('\\');
+                return strUrl.Replace(Application.StartupPath, "").TrimStart('\\', '/');
             };
             List<string> result = new List<string>();
             try
