@@ -4,7 +4,7 @@
 # stubs/update_server.py and runs the launcher from run/client.
 set -e
 cd "$(dirname "$0")"
-[ -n "$DISPLAY" ] || exec xvfb-run -a "$0" "$@"
+[ -n "$DISPLAY" ] || exec xvfb-run -a -s -noreset "$0" "$@"
 port=${PORT:-8765}
 build=src/bin/Debug/net48
 dotnet build SPGameLauncher.slnx -nologo -v q

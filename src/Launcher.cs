@@ -426,7 +426,7 @@ namespace SPGameLauncher
 
         private void CloseButton_Click(object sender, EventArgs e)
         {
-            if (((MouseEventArgs)e).Button == MouseButtons.Left)
+            if (!(e is MouseEventArgs mouse) || mouse.Button == MouseButtons.Left)
             {
                 Application.Exit();
             }
