@@ -32,7 +32,8 @@ namespace SPGameLauncher.Tests
             var folder = Directory.CreateDirectory(Path.Combine(Root, name)).FullName;
             if (withLauncher)
             {
-                foreach (var file in Directory.GetFiles(LauncherBuild))
+                // The build's own files, not what a run in the build folder left there.
+                foreach (var file in Directory.GetFiles(LauncherBuild).Where(file => new[] { ".exe", ".dll", ".config" }.Contains(Path.GetExtension(file))))
                 {
                     File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
                 }
