@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Text.Json;
 using System.Threading;
 using Xunit;
@@ -23,7 +24,7 @@ namespace SPGameLauncher.Tests
         public static readonly string GameExe = Setting("GameExe");
         public const string LauncherExe = "SPGameLauncher.exe";
         public readonly string Root = Path.Combine(Path.GetTempPath(), "spgl-" + Guid.NewGuid().ToString("N"));
-        private readonly List<Process> _processes = new List<Process>();
+        private readonly Dictionary<Process, StringBuilder> _errors = new Dictionary<Process, StringBuilder>();
 
         static string Setting(string name) => typeof(Harness).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == name).Value;
 
@@ -114,16 +115,24 @@ namespace SPGameLauncher.Tests
             info.UseShellExecute = false;
             info.RedirectStandardOutput = info.RedirectStandardError = true;
             var process = Process.Start(info);
+            var errors = _errors[process] = new StringBuilder();
+            process.ErrorDataReceived += (sender, args) => { lock (errors) errors.AppendLine(args.Data); };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            _processes.Add(process);
             return process;
+        }
+
+        // What an ended process wrote to stderr.
+        public string Errors(Process process)
+        {
+            process.WaitForExit();
+            lock (_errors[process]) return _errors[process].ToString();
         }
 
         public void Dispose()
         {
             // Processes started by the launcher itself (a restarted launcher, the game) run from these folders too.
-            foreach (var process in _processes.Concat(Process.GetProcesses().Where(p => CommandLine(p.Id).Contains(Root))))
+            foreach (var process in _errors.Keys.Concat(Process.GetProcesses().Where(p => CommandLine(p.Id).Contains(Root))))
             {
                 try { process.Kill(true); process.WaitForExit(5000); } catch (Exception) { }
             }

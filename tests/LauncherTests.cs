@@ -156,6 +156,7 @@ namespace SPGameLauncher.Tests
             XDoTool($"mousemove --window {window} 380 18 click 1");
 
             Assert.True(launcher.WaitForExit(10000), "the launcher did not exit");
+            Assert.DoesNotContain("Exception", _harness.Errors(launcher));
             Assert.False(File.Exists(Path.Combine(client, "started.txt")));
         }
     }
