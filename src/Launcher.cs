@@ -41,6 +41,7 @@ namespace SPGameLauncher
         private bool _hashFile;
         private Point _winPoint;
         private bool _hasDownloadError;
+        private int _completed = 0;
         private bool _startButtonFlashing = false;
 
         private IContainer components;
@@ -115,6 +116,13 @@ namespace SPGameLauncher
             };
             worker.RunWorkerCompleted += (sender, args) =>
             {
+                if (args.Error != null)
+                {
+                    WriteToErrorLog($"Hash files failed: {args.Error}");
+                    MessageBox.Show(IsChinese ? "哈希计算失败,请查看launcher.log获取详细信息" : "Hash failed, please read launcher.log to get more information");
+                    Application.Exit();
+                    return;
+                }
                 MessageBox.Show(IsChinese ? "哈希计算完成" : "Hash finished");
                 Application.Exit();
             };
@@ -137,7 +145,7 @@ namespace SPGameLauncher
                     {
                         ProgressLabel.Text = IsChinese ? $"正在计算 {fileName}" : $"Hashing {fileName}";
                     }, null);
-                    fileHashList.Add(new HashFile { File = fileName, Hash = GetHash(fileName) });
+                    fileHashList.Add(new HashFile { File = fileName, Hash = GetHash(Path.Combine(Application.StartupPath, fileName)) });
                     current++;
                     worker.ReportProgress((int)(current / (float)files.Length * 100));
                 }
@@ -230,7 +238,7 @@ namespace SPGameLauncher
                                     ProgressLabel.Text = IsChinese ? $"正在校验 {hashFile.File}" : $"Verifying {hashFile.File}";
                                 }, null);
 
-                                using (var stream = File.OpenRead(hashFile.File))
+                                using (var stream = File.OpenRead(localPath))
                                 {
                                     var hash = sha256.ComputeHash(stream);
                                     stream.Close();
@@ -295,7 +303,7 @@ namespace SPGameLauncher
             }, null);
             try
             {
-                var launcherHash = File.ReadAllBytes(LauncherName);
+                var launcherHash = File.ReadAllBytes(LauncherPath);
 
                 var sha256 = SHA256.Create();
                 byte[] data = sha256.ComputeHash(launcherHash);
@@ -306,7 +314,7 @@ namespace SPGameLauncher
                     {
                         ProgressLabel.Text = IsChinese ? "正在下载启动器" : "Downloading launcher";
                     }, null);
-                    Directory.Move(LauncherPath, OldLauncher);
+                    Directory.Move(LauncherPath, Path.Combine(Application.StartupPath, OldLauncher));
                     var webClient = new WebClient();
                     webClient.DownloadFile(new Uri($"{UpdateFileUrl}/{LauncherName}"), LauncherPath);
                     Application.ApplicationExit += (asender, aargs) =>
@@ -322,6 +330,7 @@ namespace SPGameLauncher
                 WriteToErrorLog($"Download launcher failed: {e}");
                 MessageBox.Show(IsChinese ? "下载启动器失败" : "Download launcher failed", "Error");
                 Application.Exit();
+                return false;
             }
 
             return true;
@@ -434,6 +443,10 @@ namespace SPGameLauncher
 
         private void Complete()
         {
+            if (Interlocked.Exchange(ref _completed, 1) == 1)
+            {
+                return;
+            }
             if (!_hasDownloadError)
             {
                 _allowStart = true;
@@ -528,7 +541,7 @@ namespace SPGameLauncher
         {
             WebClient webClient = new WebClient();
             var fileName = Path.GetFileName(downloadFile.Path);
-            var directory = downloadFile.Path.Replace(fileName, "");
+            var directory = Path.GetDirectoryName(downloadFile.Path);
             if (!Directory.Exists(directory))
             {
                 Directory.CreateDirectory(directory);
@@ -543,7 +556,12 @@ namespace SPGameLauncher
             };
             webClient.DownloadFileCompleted += (sender, args) =>
             {
-                if (GetHash(downloadFile.Path) != downloadFile.Hash)
+                if (args.Error != null)
+                {
+                    WriteToErrorLog($"Download file failed: {downloadFile.Path}: {args.Error}");
+                    _hasDownloadError = true;
+                }
+                else if (GetHash(downloadFile.Path) != downloadFile.Hash)
                 {
                     WriteToErrorLog($"Download file hash is incorrect: {downloadFile.Path}");
                     _hasDownloadError = true;

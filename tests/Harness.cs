@@ -42,9 +42,10 @@ namespace SPGameLauncher.Tests
             return folder;
         }
 
-        public Process Launcher(string folder, string args, string proxy = null)
+        // Runs the launcher in folder, from that folder unless another working folder is given.
+        public Process Launcher(string folder, string args, string proxy = null, string workingDirectory = null)
         {
-            var info = new ProcessStartInfo("mono", $"{LauncherExe} {args}") { WorkingDirectory = folder };
+            var info = new ProcessStartInfo("mono", $"\"{Path.Combine(folder, LauncherExe)}\" {args}") { WorkingDirectory = workingDirectory ?? folder };
             info.Environment.Remove("http_proxy");
             if (proxy != null)
             {
@@ -63,9 +64,9 @@ namespace SPGameLauncher.Tests
         }
 
         // Publishes a game folder as a game master does: the launcher's own -hash writes its hash.json.
-        public List<HashEntry> Publish(string folder)
+        public List<HashEntry> Publish(string folder, string workingDirectory = null)
         {
-            var hashing = Launcher(folder, "-hash");
+            var hashing = Launcher(folder, "-hash", workingDirectory: workingDirectory);
             List<HashEntry> list = null;
             WaitFor(() => (list = ReadHashList(folder)) != null, "hash.json");
             hashing.Kill(true);

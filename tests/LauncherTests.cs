@@ -57,7 +57,15 @@ namespace SPGameLauncher.Tests
             Assert.Contains("data/map.dat", expected);
             Assert.Contains(LauncherExe, expected);
             Assert.All(list, entry => Assert.Equal(Sha256(Path.Combine(folder, entry.File)), entry.Hash));
+
+            // Run from another working folder, it hashes the same files beside itself.
+            File.Delete(Path.Combine(folder, "hash.json"));
+            Assert.Equal(list.OrderBy(entry => entry.File), _harness.Publish(folder, workingDirectory: _harness.Root).OrderBy(entry => entry.File));
         }
+
+        // Every file of the published list is in client with its hash.
+        bool Updated(string client) => ReadHashList(Path.Combine(_harness.Root, "server/files"))
+            .All(entry => File.Exists(Path.Combine(client, entry.File)) && Sha256(Path.Combine(client, entry.File)) == entry.Hash);
 
         [Fact]
         public void UpdateDownloadsMissingAndChangedFilesAndTheAnnouncement()
@@ -68,11 +76,17 @@ namespace SPGameLauncher.Tests
 
             _harness.Launcher(client, $"-url {url}/files", proxy: url);
 
-            var files = Path.Combine(_harness.Root, "server/files");
-            WaitFor(() => ReadHashList(files).All(entry => File.Exists(Path.Combine(client, entry.File)) && Sha256(Path.Combine(client, entry.File)) == entry.Hash), "the game files");
+            WaitFor(() => Updated(client), "the game files");
             WaitFor(() => File.Exists(Path.Combine(client, "config/announcement.txt")), "the announcement cache");
             Assert.Equal("Server maintenance at noon", File.ReadAllText(Path.Combine(client, "config/announcement.txt")));
             Assert.Equal("", Log(client));
+
+            // Started from another working folder, it checks and replaces the files beside itself.
+            var elsewhere = _harness.Folder("elsewhere", withLauncher: true);
+            File.WriteAllText(Path.Combine(elsewhere, "Survival_Project.exe"), "stale");
+            _harness.Launcher(elsewhere, $"-url {url}/files", proxy: url, workingDirectory: _harness.Root);
+            WaitFor(() => Log(elsewhere) != "" || Updated(elsewhere), "the update from another working folder");
+            Assert.Equal("", Log(elsewhere));
         }
 
         [Fact]
@@ -87,6 +101,13 @@ namespace SPGameLauncher.Tests
             WaitFor(() => File.Exists(Path.Combine(client, "data/map.dat")), "the restarted launcher's download");
             Assert.Equal(newLauncher, File.ReadAllBytes(Path.Combine(client, LauncherExe)));
             WaitFor(() => !File.Exists(Path.Combine(client, "SPGameLauncher.old.exe")), "the old launcher's deletion");
+
+            // Started from another working folder, it keeps the old exe beside itself, not in that folder.
+            var elsewhere = _harness.Folder("elsewhere", withLauncher: true);
+            _harness.Launcher(elsewhere, $"-url {url}/files", proxy: url, workingDirectory: _harness.Root);
+            WaitFor(() => File.Exists(Path.Combine(elsewhere, "data/map.dat")), "the restarted launcher's download");
+            Assert.Equal(newLauncher, File.ReadAllBytes(Path.Combine(elsewhere, LauncherExe)));
+            Assert.False(File.Exists(Path.Combine(_harness.Root, "SPGameLauncher.old.exe")));
         }
 
         [Fact]
@@ -108,10 +129,12 @@ namespace SPGameLauncher.Tests
             Case("badhash", new object[] { launcherEntry, wrongHash }, url);
             Case("nolauncher", new object[] { wrongHash }, url);
             Case("noannouncement", new object[] { launcherEntry }, noProxy);
+            Case("notonserver", new object[] { launcherEntry, new HashEntry("data/gone.dat", wrongHash.Hash) }, url);
 
             WaitFor(() => Log(Path.Combine(_harness.Root, "badhash")).Contains("Download file hash is incorrect"), "the wrong hash");
             WaitFor(() => Log(Path.Combine(_harness.Root, "nolauncher")).Contains("hash data not found"), "the missing launcher entry");
             WaitFor(() => Log(Path.Combine(_harness.Root, "noannouncement")).Contains("Update announcement failed"), "the failed announcement");
+            WaitFor(() => Log(Path.Combine(_harness.Root, "notonserver")).Contains("Download file failed"), "the failed download");
         }
 
         // Window tests click through xdotool at the controls' places from InitializeComponent.
