@@ -145,7 +145,7 @@ namespace SPGameLauncher
                     {
                         ProgressLabel.Text = IsChinese ? $"正在计算 {fileName}" : $"Hashing {fileName}";
                     }, null);
-                    fileHashList.Add(new HashFile { File = fileName, Hash = GetHash(Path.Combine(Application.StartupPath, fileName)) });
+                    fileHashList.Add(new HashFile { File = fileName, Hash = GetHash(GetLocalPath(fileName)) });
                     current++;
                     worker.ReportProgress((int)(current / (float)files.Length * 100));
                 }
