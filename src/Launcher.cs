@@ -35,7 +35,7 @@ namespace SPGameLauncher
         private bool _allowStart = false;
         private string[] _args;
         public const string OldLauncher = "SPGameLauncher.old.exe";
-        private BackgroundWorker _updateFileWorkder;
+        private BackgroundWorker _updateFileWorker;
         private SynchronizationContext _uiContext;
         private List<DownloadFile> _downloadList = new List<DownloadFile>();
         private bool _hashFile;
@@ -77,7 +77,7 @@ namespace SPGameLauncher
         {
             InitializeComponent();
             _uiContext = SynchronizationContext.Current;
-            _updateFileWorkder = new BackgroundWorker();
+            _updateFileWorker = new BackgroundWorker();
             _args = args;
             if (_args.Any())
             {
@@ -208,7 +208,7 @@ namespace SPGameLauncher
                 ProgressLabel.Text = IsChinese ? "正在更新" : "Updating";
             }, null);
 
-            _updateFileWorkder.DoWork += (o, args) =>
+            _updateFileWorker.DoWork += (o, args) =>
                 {
                     try
                     {
@@ -277,7 +277,7 @@ namespace SPGameLauncher
                         Application.Exit();
                     }
                 };
-            _updateFileWorkder.RunWorkerAsync();
+            _updateFileWorker.RunWorkerAsync();
         }
 
         private bool UpdateSelf(List<HashFile> hashFiles)
