@@ -303,12 +303,12 @@ namespace SPGameLauncher
             }, null);
             try
             {
-                var launcherHash = File.ReadAllBytes(LauncherPath);
+                var launcherBytes = File.ReadAllBytes(LauncherPath);
 
                 var sha256 = SHA256.Create();
-                byte[] data = sha256.ComputeHash(launcherHash);
+                byte[] launcherHash = sha256.ComputeHash(launcherBytes);
 
-                if (updateSelf.Hash != ToHexString(data))
+                if (updateSelf.Hash != ToHexString(launcherHash))
                 {
                     _uiContext.Post(_ =>
                     {
@@ -472,9 +472,9 @@ namespace SPGameLauncher
         {
             if (e.Button == MouseButtons.Left)
             {
-                Point pressframeScreenVec = MousePosition;
-                pressframeScreenVec.Offset(-_winPoint.X, -_winPoint.Y);
-                Location = pressframeScreenVec;
+                Point newLocation = MousePosition;
+                newLocation.Offset(-_winPoint.X, -_winPoint.Y);
+                Location = newLocation;
             }
         }
 
