@@ -20,9 +20,9 @@ namespace SPGameLauncher
     public class Launcher : Form
     {
         public string UpdateServer = "https://updates.example/files";
-        public static readonly string LauncherPath = System.IO.Path.Combine(Application.StartupPath, "SPGameLauncher.exe");
+        public static readonly string LauncherPath = Path.Combine(Application.StartupPath, LauncherName);
         public string UpdateFileUrl;
-        public string HashFilePath = System.IO.Path.Combine(Application.StartupPath, "hash.json");
+        public string HashFilePath = Path.Combine(Application.StartupPath, HashFileName);
         public const string HashFileName = "hash.json";
         public string HashFileUrl;
         public const string SpGameName = "Survival_Project.exe";
@@ -92,7 +92,7 @@ namespace SPGameLauncher
             }
 
             HashFileUrl = $"{UpdateServer}/{HashFileName}";
-            UpdateFileUrl = $"{UpdateServer}";
+            UpdateFileUrl = UpdateServer;
         }
 
         private void Launcher_Load(object sender, EventArgs e)
