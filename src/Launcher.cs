@@ -314,7 +314,7 @@ namespace SPGameLauncher
                     {
                         ProgressLabel.Text = IsChinese ? "正在下载启动器" : "Downloading launcher";
                     }, null);
-                    Directory.Move(LauncherPath, Path.Combine(Application.StartupPath, OldLauncher));
+                    File.Move(LauncherPath, Path.Combine(Application.StartupPath, OldLauncher));
                     var webClient = new WebClient();
                     webClient.DownloadFile(new Uri($"{UpdateFileUrl}/{LauncherName}"), LauncherPath);
                     Application.ApplicationExit += (asender, aargs) =>
